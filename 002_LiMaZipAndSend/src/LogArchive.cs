@@ -83,7 +83,7 @@ namespace LiMaZipAndSend
                         string[] folders = path as string[];
                         foreach (string folder in folders)
                         {
-                              LogArchive.ArchiveLogFiles(folder);
+                              LogArchive.Archive(LogArchive.ArchiveLogFiles(folder), folder);
                         }
                   }
                   catch (Exception)

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Mail;
-using System.Reflection;
 using System.Text;
 
 namespace LiMaZipAndSend
@@ -10,9 +9,8 @@ namespace LiMaZipAndSend
       public static class MailMessageExtensions
       {
             /// <summary>
-            /// Writes the message as an .eml file through the internal MailWriter, using
-            /// reflection. This relies on internal member names in System.Net.Mail that can change
-            /// between framework builds.
+            /// Writes the message as an .eml file: SmtpClient drops it into a new empty pickup
+            /// folder, and the one file found there is copied behind an "X-Unsent: 1" line.
             /// </summary>
             public static void SaveEmail(this MailMessage message, string fileName)
             {
@@ -20,27 +18,21 @@ namespace LiMaZipAndSend
                   {
                         return;
                   }
-                  var bindingFlags = BindingFlags.Instance | BindingFlags.NonPublic;
-
-                  var type = typeof(SmtpClient).Assembly.GetType("System.Net.Mail.MailWriter");
+                  var pickupFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+                  Directory.CreateDirectory(pickupFolder);
+                  using (var smtpClient = new SmtpClient { DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory, PickupDirectoryLocation = pickupFolder })
+                  {
+                        smtpClient.Send(message);
+                  }
                   using (var filestream = File.Open(fileName, FileMode.Create))
                   {
                         var binaryWriter = new BinaryWriter(filestream);
 
                         // make this document as a new mail.
                         binaryWriter.Write(Encoding.UTF8.GetBytes("X-Unsent: 1" + Environment.NewLine));
-
-                        var mailWriterContructor = type.GetConstructor(bindingFlags, null, new Type[] { typeof(Stream) }, null);
-                        var mailWriter = mailWriterContructor.Invoke(new object[] { filestream });
-
-                        var sendMethod = typeof(MailMessage).GetMethod("Send", bindingFlags);
-                        // The two flags are passed positionally to the internal Send method, and
-                        // both are true.
-                        sendMethod.Invoke(message, bindingFlags, null, new object[] { mailWriter, true, true }, null);
-
-                        var closeMethod = mailWriter.GetType().GetMethod("Close", bindingFlags);
-                        closeMethod.Invoke(mailWriter, bindingFlags, null, new object[] { }, null);
+                        binaryWriter.Write(File.ReadAllBytes(Directory.GetFiles(pickupFolder).Single()));
                   }
+                  Directory.Delete(pickupFolder, true);
                   var messageContents = File.ReadAllLines(fileName);
                   // The From and X-Sender lines are removed so the mail client fills in the sender
                   // itself. This also removes any body line that starts with "From:".

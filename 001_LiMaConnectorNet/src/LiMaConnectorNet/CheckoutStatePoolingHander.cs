@@ -1,7 +1,6 @@
 using System;
 using std;
 using System.Threading;
-using msclr;
 
 namespace LiMaConnectorNet {
 
@@ -17,6 +16,25 @@ namespace LiMaConnectorNet {
 
 		private bool isRunning;
 
+		public CheckoutStatePoolingHander() {
+			m_lock = new object();
+			isRunning = true;
+			threadIsStarted = true;
+			poolingThread = new Thread(pooling);
+			poolingThread.Start();
+		}
+
+		private void pooling() {
+			while (true) {
+				lock (m_lock) {
+					if (!isRunning) {
+						return;
+					}
+				}
+				Thread.Sleep(100);
+			}
+		}
+
 		private unsafe void stopPoolingThread() {
 			lock (m_lock) {
 				threadIsStarted = false;
@@ -28,6 +46,12 @@ namespace LiMaConnectorNet {
 
 			// Keeps this object reachable until the join returns.
 			GC.KeepAlive(this);
+		}
+
+		private unsafe void ReleaseNativeResources() {
+			if (threadIsStarted) {
+				stopPoolingThread();
+			}
 		}
 
 		protected unsafe virtual void Dispose(bool disposing) {

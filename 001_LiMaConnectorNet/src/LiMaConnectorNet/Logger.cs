@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using std;
 
 namespace LiMaConnectorNet {
@@ -7,10 +8,43 @@ namespace LiMaConnectorNet {
 		private unsafe be* logFile;
 		private object lock_obj;
 
+		[DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl)]
+		private static unsafe extern be* fopen(string fileName, string mode);
+
+		[DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl)]
+		private static unsafe extern int fputs(string str, be* file);
+
+		[DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl)]
+		private static unsafe extern int fflush(be* file);
+
+		[DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl)]
+		private static unsafe extern int fclose(be* file);
+
+		public unsafe Logger(string fileName) {
+			lock_obj = new object();
+			logFile = fopen(fileName, "a");
+		}
+
+		public unsafe void Log(string message) {
+			lock (lock_obj) {
+				fputs(timeStamp() + " " + message + "\n", logFile);
+				fflush(logFile);
+			}
+		}
+
 		static string timeStamp() {
 			// Yields 24-hour local time with seconds and no zone; ToLocalTime leaves an
 			// already-local value unchanged.
 			return (DateTime.Now).ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+		}
+
+		private unsafe void ReleaseNativeResources() {
+			lock (lock_obj) {
+				if (logFile != null) {
+					fclose(logFile);
+					logFile = null;
+				}
+			}
 		}
 
 		protected unsafe virtual void Dispose(bool disposing) {
