@@ -1,12 +1,15 @@
 namespace std {
 
+	// Native types that the C++/CLI assembly held only by pointer; managed code never looks
+	// inside them.
+
 	/// <summary>
-	/// Native types that the C++/CLI assembly held only by pointer; managed code never looks
-	/// inside them.
+	/// The checkout-state map.
 	/// </summary>
-	// The checkout-state map.
 	internal struct bf {}
 
-	// The C runtime FILE that the log is written through.
+	/// <summary>
+	/// The C runtime FILE that the log is written through.
+	/// </summary>
 	internal struct be {}
 }
