@@ -86,7 +86,7 @@ namespace LiMa.Tests
                   }
             }
 
-            void RunProgram()
+            int RunProgram()
             {
                   ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + new Uri(typeof(MailLogFiles).Assembly.CodeBase).LocalPath + "\" 9.9") { UseShellExecute = false };
                   start.EnvironmentVariables["TMPDIR"] = tmp;
@@ -95,6 +95,7 @@ namespace LiMa.Tests
                   using (Process program = Process.Start(start))
                   {
                         Assert.True(program.WaitForExit(60000));
+                        return program.ExitCode;
                   }
             }
 
@@ -117,11 +118,14 @@ namespace LiMa.Tests
             }
 
             [Fact]
-            public void PackAndSendLogsStopsWhenErrorReportingIsOff()
+            public void PackAndSendLogsStopsWhenNoMailClientIsRegisteredOrErrorReportingIsOff()
             {
-                  SetUpMail("no");
+                  SetUpMail("yes");
+                  Directory.Delete(Path.Combine(root, "registry", "LocalMachine", "software", "clients"), true);
+                  Assert.Equal(0, RunProgram());
 
-                  RunProgram();
+                  SetUpMail("no");
+                  Assert.Equal(0, RunProgram());
 
                   Assert.False(Directory.Exists(Path.Combine(tmp, "BACKUP")));
                   Assert.Empty(Directory.GetFiles(tmp, "*.eml"));
@@ -137,6 +141,8 @@ namespace LiMa.Tests
 
                   RunProgram();
 
+                  // Once the zip has passed 4 MB, the older logs are left out.
+                  Assert.DoesNotContain("LiMa_Service_20260101_100000.log", Entries(Directory.GetFiles(Path.Combine(tmp, "BACKUP")).Single()));
                   string mail = File.ReadAllText(Directory.GetFiles(tmp, "*.eml").Single());
                   Assert.Contains("Note: Log size is more than 15MB.", mail);
                   Assert.DoesNotContain("content-disposition: attachment", mail.ToLowerInvariant());
@@ -160,6 +166,11 @@ namespace LiMa.Tests
                   Assert.Equal(Path.Combine(logs, "BACKUP", "BACKUP_SETUP_1.zip"), zip);
                   Assert.Subset(new HashSet<string>(Entries(zip)), new HashSet<string> { "a_b_20240101_120000.log", "a_b_20240201_120000.log", "a_b_20240301_120000.log", "same.log", "same.log_0", "with_space.txt" });
                   Assert.False(Directory.Exists(folder));
+
+                  // A later call that adds to the same zip and fails leaves the earlier zip in place.
+                  WriteFile(Path.Combine(folder, "again.log"), "again");
+                  Assert.ThrowsAny<ArgumentException>(() => LogArchive.Archive(new List<string> { Path.Combine(folder, "again.log"), Path.Combine(folder, "missing.log") }, folder));
+                  Assert.True(File.Exists(zip));
             }
 
             [Fact]
@@ -193,6 +204,7 @@ namespace LiMa.Tests
                   Assert.Equal(new[] { "one.log" }, Entries(Path.Combine(logs, "BACKUP", "BACKUP_SETUP1_a.zip")).Where(name => name.EndsWith(".log")));
                   Assert.Equal(new[] { "two.log" }, Entries(Path.Combine(logs, "BACKUP", "BACKUP_SETUP2_b.zip")).Where(name => name.EndsWith(".log")));
                   Assert.Equal(new[] { "BACKUP", "LiMa", "Other" }, Directory.GetDirectories(logs).Select(Path.GetFileName).OrderBy(name => name));
+                  Assert.Equal(Path.Combine(logs, "LiMa"), LogArchive.LogFilePath);
             }
       }
 }

@@ -9,14 +9,15 @@ namespace LiMaZipAndSend
 {
       /// <summary>
       /// Static helper that collects log and license files and packs them into one zip under a
-      /// BACKUP folder beside the log folder. All state is static, so only one log folder is
-      /// handled at a time.
+      /// BACKUP folder beside the log folder. All state is static and kept per thread, so each
+      /// thread handles one log folder at a time.
       /// </summary>
       public class LogArchive
       {
-            static string zipFileName = string.Empty;
-            static DirectoryInfo logFilePathInfo = null;
-            static string logFilePath = string.Empty;
+            [ThreadStatic] static string zipFileName = string.Empty;
+            [ThreadStatic] static bool zipExisted = false;
+            [ThreadStatic] static DirectoryInfo logFilePathInfo = null;
+            [ThreadStatic] static string logFilePath = string.Empty;
             const string BACKUP = "BACKUP";
             const long BUFFER_SIZE = (long)5000;
             /// <summary>
@@ -114,9 +115,9 @@ namespace LiMaZipAndSend
             /// <summary>
             /// Reads a timestamp from names shaped like a_b_yyyyMMdd_HHmmss, for example
             /// x_y_20240131_235900 gives 31 Jan 23:59:00. Any other shape, or a parse failure,
-            /// gives DateTime.Now.
+            /// gives now.
             /// </summary>
-            private static DateTime GetDate(string sWithPath)
+            private static DateTime GetDate(string sWithPath, DateTime now)
             {
                   try
                   {
@@ -134,11 +135,11 @@ namespace LiMaZipAndSend
                               // yyyy-MM-ddTHH:mm:ss
                               return DateTime.Parse(year + "-" + month + "-" + day + "T" + hour + ":" + min + ":" + sec);
                         }
-                        return DateTime.Now;
+                        return now;
                   }
                   catch (Exception)
                   {
-                        return DateTime.Now;
+                        return now;
                   }
             }
 
@@ -164,10 +165,11 @@ namespace LiMaZipAndSend
                   filesToZip = Directory.GetFiles(logPath, "*.*", System.IO.SearchOption.AllDirectories).ToList<string>();
 
                   // last modified should be on first index
+                  DateTime now = DateTime.Now;
                   filesToZip.Sort(delegate (string x, string y)
                   {
-                        DateTime xDate = GetDate(x);
-                        DateTime yDate = GetDate(y);
+                        DateTime xDate = GetDate(x, now);
+                        DateTime yDate = GetDate(y, now);
                         return yDate.CompareTo(xDate);
                   });
                   return filesToZip;
@@ -175,11 +177,12 @@ namespace LiMaZipAndSend
 
             /// <summary>
             /// Deletes logPath after zipping, so it must only receive a throwaway copy. If zipping
-            /// fails, the partial zip is removed and the exception is rethrown.
+            /// fails, a zip that this call created is removed and the exception is rethrown.
             /// </summary>
             public static string Archive(List<string> files, string logPath)
             {
                   string backupFilePath = string.Empty;
+                  zipFileName = string.Empty;
                   try
                   {
                         if (files.Count > 0)
@@ -204,7 +207,7 @@ namespace LiMaZipAndSend
                   catch
                   {
                         //make sure that there is no broken zip exist
-                        if (File.Exists(zipFileName))
+                        if (!zipExisted && File.Exists(zipFileName))
                         {
                               File.Delete(zipFileName);
                         }
@@ -229,6 +232,7 @@ namespace LiMaZipAndSend
                               }
                               // if extension not given, MS changes the name of file
                               zipFileName = Path.Combine(rootPath, BACKUP + "_" + newSetupFolderName + ".zip");
+                              zipExisted = File.Exists(zipFileName);
                         }
                         else
                         {
@@ -239,9 +243,8 @@ namespace LiMaZipAndSend
                         {
                               foreach (string fileToAdd in filesToAdd)
                               {
-                                    // The length is re-read from disk for each file. Package may
-                                    // buffer data before writing it, so the size seen here can lag
-                                    // behind what has actually been added.
+                                    // The length is re-read from disk for each file; the package
+                                    // is flushed after each part so that it is up to date.
                                     FileInfo info = new FileInfo(zipFileName);
                                     //MS unzip app has limitation that, if zip is more than 4 MB, does not save files into correct folder.
                                     if (info.Length < MailSizeInBytes)
@@ -273,6 +276,7 @@ namespace LiMaZipAndSend
                                                       CopyStream(fileStream, dest);
                                                 }
                                           }
+                                          zip.Flush();
                                     }
                               }
                         }
@@ -286,10 +290,8 @@ namespace LiMaZipAndSend
 
             private static void CopyStream(FileStream inputStream, Stream outputStream)
             {
-                  // The buffer is sized to the whole file, with a minimum of 5000 bytes, so a
-                  // typical file is copied in one read. A very large file therefore needs a buffer
-                  // as large as the file.
-                  byte[] buffer = new byte[inputStream.Length > BUFFER_SIZE ? inputStream.Length : BUFFER_SIZE];
+                  // The file is copied in chunks of 5000 bytes.
+                  byte[] buffer = new byte[BUFFER_SIZE];
                   int bytesRead;
                   long prevPos = 0;
                   while ((bytesRead = inputStream.Read(buffer, 0, buffer.Length)) != 0)
@@ -308,7 +310,7 @@ namespace LiMaZipAndSend
                               // Renames the folder to name.yyyyMMdd_HHmmss. Two renames within the
                               // same second would produce the same target name, and the move would
                               // fail silently.
-                              string newSetupFolderName = Path.GetFileName(LogFilePath) + "." + DateTime.Now.ToString("yyyyMMdd") + "_" + DateTime.Now.ToString("HHmmss");
+                              string newSetupFolderName = Path.GetFileName(LogFilePath) + "." + DateTime.Now.ToString("yyyyMMdd_HHmmss");
                               string newFullPath = Path.Combine(logFilePathInfo.Parent.FullName, newSetupFolderName);
                               Directory.Move(LogFilePath, newFullPath);
                         }

@@ -39,9 +39,8 @@ namespace LiMaZipAndSend
 
             private static string GetDefaultMailClient()
             {
-                  // Throws if the Clients\Mail key is missing. PackAndSendLogs calls this before
-                  // its try block, so that exception reaches Main.
-                  object val = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Clients\Mail").GetValue("");
+                  // A missing Clients\Mail key counts as no default mail client.
+                  object val = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Clients\Mail")?.GetValue("");
 
                   if (val != null)
                   {
@@ -160,6 +159,7 @@ namespace LiMaZipAndSend
                         // .eml name beside it lets the shell open the default mail client.
                         var tmpFolderPath = Path.GetTempFileName() + ".eml";
                         msg.SaveEmail(tmpFolderPath);
+                        msg.Dispose();
                         Process.Start(tmpFolderPath);
                   }
                   catch
@@ -220,16 +220,16 @@ namespace LiMaZipAndSend
                               otherAddresses = customAddresses.Split(splitter, StringSplitOptions.RemoveEmptyEntries);
                               if(otherAddresses.Length != 0)
                               {
-                                    try
+                                    foreach (var address in otherAddresses)
                                     {
-                                          foreach (var address in otherAddresses)
+                                          try
                                           {
                                                 addressCollection.Add(new MailAddress(address));
                                           }
-                                    }
-                                    catch
-                                    {
+                                          catch
+                                          {
 
+                                          }
                                     }
                               }
                               if (addressCollection.Count == 0)
@@ -274,7 +274,7 @@ namespace LiMaZipAndSend
 
                         if (logFilePathInfo.Exists && logFilePathInfo.EnumerateFiles().Any())
                         {
-                              string newSetupFolderName = Path.Combine(Path.GetTempPath(), "LiMa." + DateTime.Now.ToString("yyyyMMdd") + "_" + DateTime.Now.ToString("HHmmss"));
+                              string newSetupFolderName = Path.Combine(Path.GetTempPath(), "LiMa." + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
                               // newSetupFolderName is already an absolute temp path, so
                               // Path.Combine returns it unchanged and the log folder's parent is
                               // ignored.
