@@ -6,7 +6,7 @@ namespace LiMaConnectorNet {
 
 	public partial class CheckoutStatePoolingHander : IDisposable {
 
-		private unsafe bf* map;
+		private unsafe map* map;
 
 		public object m_lock;
 

@@ -5,20 +5,20 @@ using std;
 namespace LiMaConnectorNet {
 
 	public partial class Logger : IDisposable {
-		private unsafe be* logFile;
+		private unsafe FILE* logFile;
 		private object lock_obj;
 
 		[DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl)]
-		private static unsafe extern be* fopen(string fileName, string mode);
+		private static unsafe extern FILE* fopen(string fileName, string mode);
 
 		[DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl)]
-		private static unsafe extern int fputs(string str, be* file);
+		private static unsafe extern int fputs(string str, FILE* file);
 
 		[DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl)]
-		private static unsafe extern int fflush(be* file);
+		private static unsafe extern int fflush(FILE* file);
 
 		[DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl)]
-		private static unsafe extern int fclose(be* file);
+		private static unsafe extern int fclose(FILE* file);
 
 		public unsafe Logger(string fileName) {
 			lock_obj = new object();

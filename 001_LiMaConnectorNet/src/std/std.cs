@@ -6,10 +6,10 @@ namespace std {
 	/// <summary>
 	/// The checkout-state map.
 	/// </summary>
-	internal struct bf {}
+	internal struct map {}
 
 	/// <summary>
 	/// The C runtime FILE that the log is written through.
 	/// </summary>
-	internal struct be {}
+	internal struct FILE {}
 }
