@@ -40,7 +40,7 @@ namespace LiMaZipAndSend
             private static string GetDefaultMailClient()
             {
                   // A missing Clients\Mail key counts as no default mail client.
-                  object val = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Clients\Mail")?.GetValue("");
+                  object val = Registry.LocalMachine.OpenSubKey(DefaultMailClient)?.GetValue("");
 
                   if (val != null)
                   {
@@ -103,19 +103,19 @@ namespace LiMaZipAndSend
 
                         string archiveFile = LogArchive.Archive(tempFinalList, logPath);
 
-                        MailAddress fromAddress = EmailTo;
+                        MailAddress toAddress = EmailTo;
                         MailAddress emailFrom = EmailFrom;
 
                         MailMessage msg = null;
                         try
                         {
-                              msg = new MailMessage(emailFrom, fromAddress);
+                              msg = new MailMessage(emailFrom, toAddress);
                               // External users get the registry recipients in place of the default
                               // address. A bad address in the list throws, and the catch below
                               // falls back to a mail addressed to the sender.
                               if (!CanSendMailInternally && EmailToCollection.Count > 0)
                               {
-                                    msg.To.Remove(fromAddress);
+                                    msg.To.Remove(toAddress);
                                     foreach (MailAddress address in EmailToCollection)
                                     {
                                           msg.To.Add(address);
@@ -157,10 +157,10 @@ namespace LiMaZipAndSend
 
                         // GetTempFileName creates an empty .tmp file, which is left in place. The
                         // .eml name beside it lets the shell open the default mail client.
-                        var tmpFolderPath = Path.GetTempFileName() + ".eml";
-                        msg.SaveEmail(tmpFolderPath);
+                        var emlFilePath = Path.GetTempFileName() + ".eml";
+                        msg.SaveEmail(emlFilePath);
                         msg.Dispose();
-                        Process.Start(tmpFolderPath);
+                        Process.Start(emlFilePath);
                   }
                   catch
                   {
