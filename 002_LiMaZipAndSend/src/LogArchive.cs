@@ -19,7 +19,7 @@ namespace LiMaZipAndSend
             [ThreadStatic] static DirectoryInfo logFilePathInfo = null;
             [ThreadStatic] static string logFilePath = string.Empty;
             const string BACKUP = "BACKUP";
-            const long BUFFER_SIZE = (long)5000;
+            const long BUFFER_SIZE = 5000;
             /// <summary>
             /// 4194304 = 4 * 1024 * 1024. Files are only added while the zip on disk is still
             /// smaller than this.
@@ -77,11 +77,11 @@ namespace LiMaZipAndSend
             /// and expects a string array. A null or wrong type makes folders null, and the
             /// resulting exception is swallowed.
             /// </summary>
-            static void ArchiveLogFiles(object path)
+            static void ArchiveLogFiles(object archiveFolders)
             {
                   try
                   {
-                        string[] folders = path as string[];
+                        string[] folders = archiveFolders as string[];
                         foreach (string folder in folders)
                         {
                               LogArchive.Archive(LogArchive.ArchiveLogFiles(folder), folder);
@@ -293,11 +293,9 @@ namespace LiMaZipAndSend
                   // The file is copied in chunks of 5000 bytes.
                   byte[] buffer = new byte[BUFFER_SIZE];
                   int bytesRead;
-                  long prevPos = 0;
                   while ((bytesRead = inputStream.Read(buffer, 0, buffer.Length)) != 0)
                   {
                         outputStream.Write(buffer, 0, bytesRead);
-                        prevPos = prevPos + bytesRead;
                   }
             }
 
